@@ -42,11 +42,13 @@ namespace Bin2IntelHex_Converter_Console
                 else
                 {
                     // Tested anywhere in the full path, not only the extension, so a folder name
-                    // containing ".hex" is also rejected; the .bHex test is case-sensitive.
-                    if ((path_of_binary_container.Contains(".hex") == false) && (path_of_binary_container.Contains(".bHex") == false))
+                    // containing ".hex" is also rejected; both tests ignore case, so an input such
+                    // as container.HEX cannot be the output file on a case-insensitive file system.
+                    if ((path_of_binary_container.Contains(".hex", StringComparison.OrdinalIgnoreCase) == false) && (path_of_binary_container.Contains(".bHex", StringComparison.OrdinalIgnoreCase) == false))
                     {
                         path_of_binary_container_iHex = path_of_binary_container;
-                        if (path_of_binary_container.LastIndexOf('.') != -1)
+                        // Only a dot in the file name counts, not one in a folder name.
+                        if (path_of_binary_container.LastIndexOf('.') > path_of_binary_container.LastIndexOfAny(new char[] { '\\', '/' }))
                         {
                             // Drops the last extension so both outputs sit next to the input under
                             // the same base name, e.g. container.bin gives container.hex and

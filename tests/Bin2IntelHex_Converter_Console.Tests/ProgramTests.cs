@@ -103,6 +103,7 @@ namespace Bin2IntelHex_Converter_Console.Tests
             var (exitCode, _, error) = Run(WriteContainer("container.hex.bin", 4));
             Assert.NotEqual(0, exitCode);
             Assert.Contains("The binary container file must NOT have the file extension .hex or .bHex!", error);
+            Assert.Contains("must NOT have the file extension", Run(WriteContainer("container.HEX", 4)).error);
         }
     }
 }
