@@ -326,8 +326,7 @@ namespace Bin2IntelHex_Converter_Console
         static private string GenerateEndOfFileRecordLine()
         {
             // End of file inside Intel-Hex file:
-            string message = ":00000001FF"; // this is the end of file !!!
-            return message;
+            return ":00000001FF"; // this is the end of file !!!
         }
         
         // flag to debug without arguments:
